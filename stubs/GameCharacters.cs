@@ -210,14 +210,17 @@ public class Player : Humanoid
             Console.WriteLine($"[{type}] {msg}");
     }
 
+    // Items on the ground within reach are pulled in and picked up.
     public void AutoPickup(float dt)
     {
         if (IsDead())
             return;
         foreach (ItemDrop item in ItemDrop.s_instances.ToArray())
         {
-            if (Vector3.Distance(item.transform.position, transform.position) <= m_autoPickupRange)
-                Pickup(item.gameObject);
+            if (Vector3.Distance(item.transform.position, transform.position) > m_autoPickupRange)
+                continue;
+            item.transform.position = transform.position;
+            Pickup(item.gameObject);
         }
     }
 
