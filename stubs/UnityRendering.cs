@@ -107,9 +107,8 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, int> m_ints = new Dictionary<string, int>();
 
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
 
-        public Shader shader { get; }
         public Color color { get; set; }
 
         public void SetInt(string name, int value) => m_ints[name] = value;
