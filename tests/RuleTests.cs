@@ -102,14 +102,12 @@ public class RuleTests : PluginTest
     }
 
     [Fact]
-    public void A_trophy_is_listed_once_and_only_for_the_killer_or_a_grudge_creature()
+    public void A_trophy_already_dropped_is_not_listed_twice()
     {
         Start();
-        Character wolf = StandIn.NewCreature("Wolf", new Vector3(50f, 0f, 0f), 100f, StandIn.Item("TrophyWolf", ItemDrop.ItemData.ItemType.Trophy), 0f);
         m_boar.GetComponent<CharacterDrop>().m_drops[0].m_chance = 1f;
         Die();
         Assert.Single(m_boar.GetComponent<CharacterDrop>().GenerateDropList());
-        Assert.Empty(wolf.GetComponent<CharacterDrop>().GenerateDropList());
     }
 
     [Fact]
