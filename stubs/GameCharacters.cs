@@ -1,7 +1,8 @@
 // Stand-in for the game's characters, AI and status effects, not the real game: plain rules that
 // let the plugin run. A hit is applied at once where it lands; health at zero means death, checked
 // on the hit and on every frame by the owner. A creature's death drops its loot and removes it; a
-// player's normal death graves what is left in its inventory.
+// player's normal death graves what is left in its inventory. Status effects are kept as data:
+// they do not run out by their ttl, and hits do not apply their modifiers.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
