@@ -151,11 +151,12 @@ public class Humanoid : Character
     {
         if (m_hiddenRightItem != null)
             m_hiddenRightItem.m_equipped = true;
-        if (!onlyRightHand && m_hiddenLeftItem != null)
-            m_hiddenLeftItem.m_equipped = true;
         m_hiddenRightItem = null;
-        if (!onlyRightHand)
-            m_hiddenLeftItem = null;
+        if (onlyRightHand)
+            return;
+        if (m_hiddenLeftItem != null)
+            m_hiddenLeftItem.m_equipped = true;
+        m_hiddenLeftItem = null;
     }
 
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
