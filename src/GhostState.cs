@@ -70,6 +70,8 @@ public static class GhostState
         // Only the graved (unequipped) items go into the tomb - equipped gear follows the ghost
         List<string> equipped = new();
         int graveCount = 0;
+        // Counts only items that will stay behind after equipped gear is skipped; quest items
+        // are left out because the grave move does not take them.
         foreach (ItemDrop.ItemData item in player.m_inventory.GetAllItems())
         {
             if (item.m_equipped)
@@ -185,8 +187,7 @@ public static class GhostState
         float seconds = Plugin.RevengeCooldown.Value;
         if (seconds <= 0f)
         {
-            // Counts only items that will stay behind after equipped gear is skipped; quest items
-            // are left out because the grave move does not take them.
+            // A cooldown of 0 is off: nothing is stored and no icon is shown.
             return;
         }
         double until = ZNet.instance.GetTimeSeconds() + seconds;
